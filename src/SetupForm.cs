@@ -127,7 +127,7 @@ internal class SetupForm : Form
             try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)12288 | SecurityProtocolType.Tls12; }
             catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
 
-            var req = (HttpWebRequest)WebRequest.Create(DirectLink(Cfg.Url));
+            var req = (HttpWebRequest)WebRequest.Create(DirectLink(Environment.GetEnvironmentVariable("CLUTCH_TINY_TEST_URL") ?? Cfg.Url));
             req.UserAgent = "SoltaVanSetup/1.0";
             req.AllowAutoRedirect = true;
             req.MaximumAutomaticRedirections = 10;
