@@ -71,12 +71,12 @@ public class SetupFormTests : IDisposable
     [InlineData("none", "Check your internet connection")]
     public void EachFailureEndsOnItsOwnMessage(string what, string message)
     {
-        int code;
+        int code, status = int.TryParse(what, out code) ? code : 200;
         byte[] body = what == "page" ? Encoding.ASCII.GetBytes("<html>Too many downloads</html>")
             : what == "small" ? Exe(FiveMB - 1)
             : what == "zip" ? Zip(new Dictionary<string, byte[]> { { "readme.txt", Exe(FiveMB) } })
             : new byte[1];
-        serve = c => Reply(c, int.TryParse(what, out code) ? code : 200, body);
+        serve = c => Reply(c, status, body);
         Run(what == "none" ? "http://127.0.0.1:" + FreePort() + "/" : site + "setup.exe", form =>
         {
             string shown = WaitFor(form, "Try again");
