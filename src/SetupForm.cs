@@ -214,6 +214,7 @@ internal class SetupForm : Form
         catch (Exception ex)
         {
             TryDelete(path);
+            TryDelete(path + ".exe");
             string msg = ex is WebException ? "Couldn't download Clutch Tweaks. Check your internet connection and try again." : ex.Message;
             var web = ex as WebException;
             if (web != null && web.Response is HttpWebResponse)
