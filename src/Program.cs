@@ -1,5 +1,4 @@
 using System;
-using System.IO.Compression;
 using System.Windows.Forms;
 
 // A tiny one-time setup tool. Clutch Tweaks Setup downloads the full Clutch
