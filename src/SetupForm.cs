@@ -124,7 +124,7 @@ internal class SetupForm : Form
         {
             // The link is Dropbox, which requires TLS 1.2; older .NET doesn't
             // negotiate it by default. Ask for TLS 1.3 and 1.2.
-            try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)12288 | SecurityProtocolType.Tls12; }
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls13 | SecurityProtocolType.Tls12; }
             catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
 
             var req = (HttpWebRequest)WebRequest.Create(DirectLink(Environment.GetEnvironmentVariable("CLUTCH_TINY_TEST_URL") ?? Cfg.Url));
