@@ -150,7 +150,7 @@ internal class SetupForm : Form
                     output.Write(buffer, 0, n);
                     got += n;
                     if (sw.ElapsedMilliseconds - lastUi > 150)
-            {
+                    {
                         lastUi = sw.ElapsedMilliseconds;
                         double mbps = got / 1048576.0 / Math.Max(0.1, sw.Elapsed.TotalSeconds);
                         string text = total > 0
